@@ -1,0 +1,99 @@
+// The start: does the host's part and no more. It loads the plug-ins as BepInEx does, makes the
+// world from a world file, and plays the game's part for the commands it reads, one a line.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BepInEx.Bootstrap;
+using SortedCrafting;
+using TMPro;
+using UnityEngine;
+
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        if (args.Length == 0)
+        {
+            Console.Error.WriteLine("usage: example WORLD [--jatify] [--jewelcrafting]");
+            return 2;
+        }
+
+        Load();
+        using (var file = File.OpenText(args[0]))
+        {
+            World.Read(file);
+        }
+
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            Console.Write(Run(line));
+        }
+
+        return 0;
+    }
+
+    // The game keeps one InventoryGui; BepInEx then loads the plug-in.
+    public static void Load()
+    {
+        new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        Chainloader.Load(typeof(SortedCraftingPlugin));
+    }
+
+    // Runs one command and returns what it prints.
+    public static string Run(string command)
+    {
+        var words = command.Split((char[])null, 4, StringSplitOptions.RemoveEmptyEntries);
+        switch (words.FirstOrDefault())
+        {
+            case null:
+                return "";
+            case "open":
+                InventoryGui.instance.UpdateRecipeList(ObjectDB.instance.m_recipes);
+                break;
+            case "set" when words.Length == 4:
+                // What an in-game configuration manager does.
+                Chainloader.PluginInfos[SortedCraftingPlugin.Guid].Instance.Config[words[1], words[2]]
+                    .SetSerializedValue(words[3]);
+                break;
+            default:
+                return "unknown command: " + command + "\n";
+        }
+
+        return Panel();
+    }
+
+    private static string Panel()
+    {
+        var text = new StringBuilder();
+        var root = InventoryGui.instance.m_recipeListRoot;
+        Lines(root, text);
+        text.AppendLine("height " + root.sizeDelta.y);
+        return text.ToString();
+    }
+
+    // Each shown line under root, top to bottom, with its depth and text.
+    private static void Lines(Transform root, StringBuilder text)
+    {
+        var shown = Enumerable.Range(0, root.childCount).Select(root.GetChild)
+            .Where(line => line.gameObject.activeSelf)
+            .OrderBy(Depth);
+        foreach (var line in shown)
+        {
+            text.AppendLine($"{Depth(line),6} {Label(line).text}");
+        }
+    }
+
+    // Lines go down from their parent's top; 0 - y keeps the top one at 0 rather than -0.
+    private static float Depth(Transform line)
+    {
+        return 0f - ((RectTransform)line).anchoredPosition.y;
+    }
+
+    // A title holds its own text; a recipe row holds it in its name label.
+    private static TMP_Text Label(Transform line)
+    {
+        return line.GetComponent<TMP_Text>() ?? line.Find("name").GetComponent<TMP_Text>();
+    }
+}
