@@ -1,6 +1,7 @@
 // The start: does the host's part and no more. It loads the plug-ins as BepInEx does, makes the
 // world from a world file, and plays the game's part for the commands it reads, one a line.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -8,6 +9,7 @@ using BepInEx.Bootstrap;
 using SortedCrafting;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 public static class Program
 {
@@ -52,6 +54,14 @@ public static class Program
             case "open":
                 InventoryGui.instance.UpdateRecipeList(ObjectDB.instance.m_recipes);
                 break;
+            case "click" when words.Length > 1:
+                var text = command.Trim().Substring("click".Length).Trim();
+                if (!Click(text))
+                {
+                    return "no title shows " + text + "\n";
+                }
+
+                break;
             case "set" when words.Length == 4:
                 // What an in-game configuration manager does.
                 Chainloader.PluginInfos[SortedCraftingPlugin.Guid].Instance.Config[words[1], words[2]]
@@ -73,13 +83,27 @@ public static class Program
         return text.ToString();
     }
 
-    // Each shown line under root, top to bottom, with its depth and text.
-    private static void Lines(Transform root, StringBuilder text)
+    // Clicks the shown title whose text holds text, as Unity's event system would.
+    private static bool Click(string text)
     {
-        var shown = Enumerable.Range(0, root.childCount).Select(root.GetChild)
+        var title = Shown(InventoryGui.instance.m_recipeListRoot)
+            .FirstOrDefault(line => line.GetComponent<Button>() != null && Label(line).text.Contains(text));
+        title?.GetComponent<Button>().onClick.Invoke();
+        return title != null;
+    }
+
+    // The shown lines under root, top to bottom.
+    private static IEnumerable<Transform> Shown(Transform root)
+    {
+        return Enumerable.Range(0, root.childCount).Select(root.GetChild)
             .Where(line => line.gameObject.activeSelf)
             .OrderBy(Depth);
-        foreach (var line in shown)
+    }
+
+    // Each shown line under root with its depth and text.
+    private static void Lines(Transform root, StringBuilder text)
+    {
+        foreach (var line in Shown(root))
         {
             text.AppendLine($"{Depth(line),6} {Label(line).text}");
         }

@@ -44,6 +44,17 @@ public class SortingTests
     }
 
     [Fact]
+    public void Click_ClosesAndOpensAGroup()
+    {
+        Game.MakeWorld(File.ReadAllText("world.txt"));
+        var opened = Game.Run("open");
+
+        Assert.Equal(new[] { "288 — Swamp (2) —", "320 — Mountain —", "352 CapeWolf", "384 — Other —", "416 CoinPouch", "height 448" },
+            Game.Run("click Swamp").Skip(9));
+        Assert.Equal(opened, Game.Run("click Swamp"));
+    }
+
+    [Fact]
     public void BiomeTable_PlacesItemsByTheirSources()
     {
         // Dummy comes from nowhere, so a recipe made from it shows its item's own biome.
