@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using BepInEx.Bootstrap;
+using Jewelcrafting;
 using SortedCrafting;
 using TMPro;
 using UnityEngine;
@@ -21,10 +22,10 @@ public static class Program
             return 2;
         }
 
-        Load();
+        Load(args.Contains("--jewelcrafting"));
         using (var file = File.OpenText(args[0]))
         {
-            World.Read(file);
+            MakeWorld(file);
         }
 
         string line;
@@ -36,11 +37,29 @@ public static class Program
         return 0;
     }
 
-    // The game keeps one InventoryGui; BepInEx then loads the plug-in.
-    public static void Load()
+    // The game keeps one InventoryGui; BepInEx then loads the plug-ins, the other mods first.
+    public static void Load(bool jewelcrafting)
     {
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        if (jewelcrafting)
+        {
+            Chainloader.Load(typeof(JewelcraftingPlugin));
+        }
+
         Chainloader.Load(typeof(SortedCraftingPlugin));
+    }
+
+    // With Jewelcrafting installed, the world's Jewelcrafting items are registered with it.
+    public static void MakeWorld(TextReader file)
+    {
+        var world = World.Read(file);
+        if (Chainloader.PluginInfos.Values.Any(info => info.Instance is JewelcraftingPlugin))
+        {
+            foreach (var name in world.Jewelcrafting)
+            {
+                new ItemManager.Item(ZNetScene.instance.GetPrefab(name));
+            }
+        }
     }
 
     // Runs one command and returns what it prints.

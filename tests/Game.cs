@@ -26,12 +26,12 @@ public class Game
         File.WriteAllText(Path.Combine("BepInEx", "config", "com.drabevex.sortedcrafting.cfg"),
             "[General]\n# kept as the tests expect\nBiomeOverrides = " + Overrides + "\n\n[Debug]\nLogBiomes = true\n");
         Console.SetOut(Log);
-        Program.Load();
+        Program.Load(jewelcrafting: false);
     }
 
     public static void MakeWorld(string text)
     {
-        World.Read(new StringReader(text));
+        Program.MakeWorld(new StringReader(text));
     }
 
     // The lines the example prints for a command, each "depth text", and "height N" last.

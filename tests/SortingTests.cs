@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
+using BepInEx.Bootstrap;
 using HarmonyLib;
+using Jewelcrafting;
 using Xunit;
 
 [Collection("Game")]
@@ -31,11 +33,11 @@ public class SortingTests
         Assert.Equal(new[]
         {
             "0 — Meadows —", "32 Club", "64 AxeFlint", "96 ArmorLeatherChest", "128 PickaxeAntler",
-            "160 — Black Forest —", "192 KnifeCopper", "224 Bronze", "256 AxeBronze",
-            "288 — Swamp —", "320 SwordIron", "352 BombOoze",
-            "384 — Mountain —", "416 CapeWolf",
-            "448 — Other —", "480 CoinPouch",
-            "height 512"
+            "160 — Black Forest —", "192 KnifeCopper", "224 Bronze", "256 AxeBronze", "288 JC_Ring_Purple",
+            "320 — Swamp —", "352 SwordIron", "384 BombOoze",
+            "416 — Mountain —", "448 CapeWolf", "480 JC_Necklace_Red",
+            "512 — Other —", "544 CoinPouch",
+            "height 576"
         }, Game.Run("open"));
 
         // A short list keeps the game's base size.
@@ -49,9 +51,33 @@ public class SortingTests
         Game.MakeWorld(File.ReadAllText("world.txt"));
         var opened = Game.Run("open");
 
-        Assert.Equal(new[] { "288 — Swamp (2) —", "320 — Mountain —", "352 CapeWolf", "384 — Other —", "416 CoinPouch", "height 448" },
-            Game.Run("click Swamp").Skip(9));
+        Assert.Equal(new[] { "320 — Swamp (2) —", "352 — Mountain —", "384 CapeWolf", "416 JC_Necklace_Red" },
+            Game.Run("click Swamp").Skip(10).Take(4));
         Assert.Equal(opened, Game.Run("click Swamp"));
+    }
+
+    [Fact]
+    public void Jewelcrafting_ItsItemsGoLastWhileInstalled()
+    {
+        Chainloader.Load(typeof(JewelcraftingPlugin));
+        try
+        {
+            Game.MakeWorld(File.ReadAllText("world.txt"));
+            Assert.Equal(new[] { "448 — Other —", "480 CoinPouch", "512 — Jewelcrafting —", "544 JC_Ring_Purple", "576 JC_Necklace_Red" },
+                Game.Run("open").Skip(14).Take(5));
+
+            // Re-sorted at once.
+            Assert.Equal("Mountain", Game.Groups(Game.Run("set General JewelcraftingLast false"))["JC_Necklace_Red"]);
+        }
+        finally
+        {
+            Game.Run("set General JewelcraftingLast true");
+            Chainloader.PluginInfos.Remove("org.bepinex.plugins.jewelcrafting");
+        }
+
+        // Without the mod, nothing changes.
+        Game.MakeWorld(File.ReadAllText("world.txt"));
+        Assert.Equal("Mountain", Game.Groups(Game.Run("open"))["JC_Necklace_Red"]);
     }
 
     [Fact]
