@@ -6,6 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using BepInEx.Bootstrap;
+using HarmonyLib;
+using Jatify.UI;
 using Jewelcrafting;
 using SortedCrafting;
 using TMPro;
@@ -14,6 +16,9 @@ using UnityEngine.UI;
 
 public static class Program
 {
+    // Jatify UI's crafting panel, when it is installed.
+    private static RecipeView jatifyPanel;
+
     public static int Main(string[] args)
     {
         if (args.Length == 0)
@@ -22,7 +27,7 @@ public static class Program
             return 2;
         }
 
-        Load(args.Contains("--jewelcrafting"));
+        Load(args.Contains("--jatify"), args.Contains("--jewelcrafting"));
         using (var file = File.OpenText(args[0]))
         {
             MakeWorld(file);
@@ -31,16 +36,22 @@ public static class Program
         string line;
         while ((line = Console.ReadLine()) != null)
         {
-            Console.Write(Run(line));
+            // A blank line after each command's print.
+            Console.WriteLine(Run(line));
         }
 
         return 0;
     }
 
     // The game keeps one InventoryGui; BepInEx then loads the plug-ins, the other mods first.
-    public static void Load(bool jewelcrafting)
+    public static void Load(bool jatify, bool jewelcrafting)
     {
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        if (jatify)
+        {
+            jatifyPanel = ((JatifyPlugin)Chainloader.Load(typeof(JatifyPlugin))).View;
+        }
+
         if (jewelcrafting)
         {
             Chainloader.Load(typeof(JewelcraftingPlugin));
@@ -90,6 +101,9 @@ public static class Program
                 return "unknown command: " + command + "\n";
         }
 
+        // Jatify UI's frame, with the recipes the game lists, in their order.
+        var listed = Traverse.Create(InventoryGui.instance).Field<List<InventoryGui.RecipeDataPair>>("m_availableRecipes").Value;
+        jatifyPanel?.Frame(listed.Select(pair => pair.Recipe).ToList());
         return Panel();
     }
 
@@ -99,13 +113,20 @@ public static class Program
         var root = InventoryGui.instance.m_recipeListRoot;
         Lines(root, text);
         text.AppendLine("height " + root.sizeDelta.y);
+        if (jatifyPanel != null)
+        {
+            text.AppendLine("Jatify UI:");
+            Lines(jatifyPanel._content, text);
+        }
+
         return text.ToString();
     }
 
     // Clicks the shown title whose text holds text, as Unity's event system would.
     private static bool Click(string text)
     {
-        var title = Shown(InventoryGui.instance.m_recipeListRoot)
+        var roots = new[] { InventoryGui.instance.m_recipeListRoot, jatifyPanel?._content };
+        var title = roots.Where(root => root != null && root.gameObject.activeInHierarchy).SelectMany(Shown)
             .FirstOrDefault(line => line.GetComponent<Button>() != null && Label(line).text.Contains(text));
         title?.GetComponent<Button>().onClick.Invoke();
         return title != null;

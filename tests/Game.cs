@@ -26,7 +26,7 @@ public class Game
         File.WriteAllText(Path.Combine("BepInEx", "config", "com.drabevex.sortedcrafting.cfg"),
             "[General]\n# kept as the tests expect\nBiomeOverrides = " + Overrides + "\n\n[Debug]\nLogBiomes = true\n");
         Console.SetOut(Log);
-        Program.Load(jewelcrafting: false);
+        Program.Load(jatify: false, jewelcrafting: false);
     }
 
     public static void MakeWorld(string text)
