@@ -49,8 +49,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
-
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -83,7 +81,7 @@ namespace BepInEx.Bootstrap
         public static BaseUnityPlugin Load(Type pluginType)
         {
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(pluginType, typeof(BepInPlugin));
-            var info = new PluginInfo { Metadata = metadata };
+            var info = new PluginInfo();
             PluginInfos[metadata.GUID] = info;
             if (manager == null)
             {

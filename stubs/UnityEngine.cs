@@ -57,10 +57,6 @@ namespace UnityEngine
                 gameObject.transform.SetParent(null);
                 gameObject.MarkDestroyed();
             }
-            else if (!ReferenceEquals(obj, null))
-            {
-                obj.destroyed = true;
-            }
         }
 
         internal void MarkDestroyed()
@@ -202,11 +198,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 

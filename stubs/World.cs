@@ -13,7 +13,6 @@ public class World
     private readonly ZNetScene scene;
     private readonly ZoneSystem zones;
     private readonly SpawnSystemList spawners;
-    private readonly Dictionary<string, GameObject> stations = new Dictionary<string, GameObject>();
     private int lineNumber;
 
     private World()
@@ -80,9 +79,13 @@ public class World
                 spawners.m_spawners.Add(new SpawnSystem.SpawnData { m_biome = Biome(args[0]), m_prefab = Find(args[1]) });
                 break;
             case "smelter":
+                Prefab("smelter " + args[0], typeof(Smelter)).GetComponent<Smelter>().m_conversion.Add(Conversion(args));
+                break;
             case "cooking":
+                Prefab("cooking " + args[0], typeof(CookingStation)).GetComponent<CookingStation>().m_conversion.Add(Conversion(args));
+                break;
             case "fermenter":
-                Conversions(kind).Add(new Smelter.ItemConversion { m_from = Item(args[0]), m_to = Item(args[1]) });
+                Prefab("fermenter " + args[0], typeof(Fermenter)).GetComponent<Fermenter>().m_conversion.Add(Conversion(args));
                 break;
             case "recipe":
                 db.m_recipes.Add(new Recipe
@@ -122,18 +125,10 @@ public class World
         return new DropTable { m_drops = names.Select(name => new DropTable.DropData { m_item = Find(name) }).ToList() };
     }
 
-    // One station of each kind holds all of that kind's conversions.
-    private List<Smelter.ItemConversion> Conversions(string kind)
+    // A station turning args[0] into args[1].
+    private Smelter.ItemConversion Conversion(string[] args)
     {
-        if (!stations.TryGetValue(kind, out var station))
-        {
-            var type = kind == "smelter" ? typeof(Smelter) : kind == "cooking" ? typeof(CookingStation) : typeof(Fermenter);
-            station = stations[kind] = Prefab(kind, type);
-        }
-
-        return station.GetComponent<Smelter>()?.m_conversion
-               ?? station.GetComponent<CookingStation>()?.m_conversion
-               ?? station.GetComponent<Fermenter>().m_conversion;
+        return new Smelter.ItemConversion { m_from = Item(args[0]), m_to = Item(args[1]) };
     }
 
     private Piece.Requirement Requirement(string text)

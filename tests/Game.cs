@@ -24,7 +24,7 @@ public class Game
     {
         Directory.CreateDirectory(Path.Combine("BepInEx", "config"));
         File.WriteAllText(Path.Combine("BepInEx", "config", "com.drabevex.sortedcrafting.cfg"),
-            "[General]\n# kept as the tests expect\nBiomeOverrides = " + Overrides + "\n\n[Debug]\nLogBiomes = true\n");
+            "[General]\n# the tests' own overrides\nBiomeOverrides = " + Overrides + "\n\n[Debug]\nLogBiomes = true\n");
         Console.SetOut(Log);
         Program.Load(jatify: false, jewelcrafting: false);
     }
