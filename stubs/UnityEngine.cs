@@ -10,7 +10,7 @@ namespace UnityEngine
     public class Object
     {
         private string ownName;
-        private bool destroyed;
+        internal bool destroyed;
 
         public virtual string name
         {
@@ -56,23 +56,6 @@ namespace UnityEngine
             {
                 gameObject.transform.SetParent(null);
                 gameObject.MarkDestroyed();
-            }
-        }
-
-        internal void MarkDestroyed()
-        {
-            destroyed = true;
-            if (this is GameObject gameObject)
-            {
-                foreach (var component in gameObject.components)
-                {
-                    component.destroyed = true;
-                }
-
-                foreach (var child in gameObject.transform.children)
-                {
-                    child.gameObject.MarkDestroyed();
-                }
             }
         }
     }
@@ -121,6 +104,13 @@ namespace UnityEngine
             active = value;
         }
 
+        internal void MarkDestroyed()
+        {
+            destroyed = true;
+            components.ForEach(component => component.destroyed = true);
+            transform.children.ForEach(child => child.gameObject.MarkDestroyed());
+        }
+
         public T GetComponent<T>()
         {
             foreach (var component in components)
@@ -161,8 +151,6 @@ namespace UnityEngine
                 copy.components.Add(clone);
             }
 
-            copy.transform.children.Clear();
-            copy.transform.parent = null;
             foreach (var child in transform.children)
             {
                 child.gameObject.Clone().transform.SetParent(copy.transform);
@@ -235,6 +223,7 @@ namespace UnityEngine
         {
             var copy = (Transform)base.Copy();
             copy.children = new List<Transform>();
+            copy.parent = null;
             return copy;
         }
     }
