@@ -49,6 +49,8 @@ public class JatifyTests
         var view = module.DefineType("Jatify.UI.RecipeView", TypeAttributes.Public);
         view.DefineMethod("Section", MethodAttributes.Public).GetILGenerator().Emit(OpCodes.Ret);
         var changed = view.CreateType().Assembly;
+        // The plug-in looks the panel up by name, and TypeResolve is asked before the loaded
+        // assemblies are searched, so this build is the one it finds.
         ResolveEventHandler resolve = (sender, args) => args.Name == "Jatify.UI.RecipeView" ? changed : null;
 
         var section = AccessTools.Field("SortedCrafting.JatifyHeaders:section");
