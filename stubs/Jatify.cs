@@ -44,9 +44,10 @@ namespace Jatify.UI
         // when they aren't the ones it drew last.
         public void Frame(List<Recipe> recipes)
         {
-            _content.gameObject.SetActive(InventoryGui.IsVisible());
+            var showing = InventoryGui.IsVisible();
+            _content.gameObject.SetActive(showing);
             var key = string.Join(",", recipes.Select(recipe => recipe.name));
-            if (!InventoryGui.IsVisible() || key == _key)
+            if (!showing || key == _key)
             {
                 return;
             }
