@@ -15,7 +15,7 @@ namespace SortedCrafting
     [BepInPlugin(Guid, Name, Version)]
     // Soft dependency: this mod doesn't need Jatify UI, but when it's installed it has to be
     // loaded first so its crafting panel can be patched.
-    [BepInDependency("jatify.ui", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(JatifyHeaders.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public class SortedCraftingPlugin : BaseUnityPlugin
     {
         public const string Guid = "com.drabevex.sortedcrafting";
