@@ -735,10 +735,8 @@ namespace SortedCrafting
             object view, string sectionName, int rank, UnityEngine.Color colour,
             System.Collections.IList group, int sel, object theme, float y)
         {
-            // Keeps only the separator and the biome from TitleFormat. For example, section
-            // "Crafting" and rank Swamp give "Crafting · SWAMP".
-            var title = sectionName + TitleFormat.Remove(0, "{0}".Length)
-                        .Replace("{1}", RecipeLayout.BiomeName(rank).ToUpperInvariant());
+            // For example, section "Crafting" and rank Swamp give "Crafting · SWAMP".
+            var title = string.Format(TitleFormat, sectionName, RecipeLayout.BiomeName(rank).ToUpperInvariant());
             // The key and the visible title are the same string, so each section's groups open and
             // close independently.
             var displayed = Categories.Title(title, title, group.Count);
