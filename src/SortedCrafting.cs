@@ -371,7 +371,7 @@ namespace SortedCrafting
             var displayed = 0;
             var headerIndex = 0;
             var starting = true;
-            var group = 0;
+            var groupRank = 0;
 
             for (var i = 0; i < rows.Count; i++)
             {
@@ -392,8 +392,8 @@ namespace SortedCrafting
                 var key = BiomeName(row.Rank);
 
                 // starting forces a heading on the first row even when its rank equals the initial
-                // value of group.
-                if (showHeaders && (starting || row.Rank != group))
+                // value of groupRank.
+                if (showHeaders && (starting || row.Rank != groupRank))
                 {
                     var title = Categories.Title(key, BiomeName(row.Rank), rowsPerRank[row.Rank]);
                     // The heading takes the row slot at the current depth, and displayed moves on
@@ -403,7 +403,7 @@ namespace SortedCrafting
                 }
 
                 starting = false;
-                group = row.Rank;
+                groupRank = row.Rank;
 
                 // Collapsed groups keep their headers, which is how they get reopened, but their
                 // recipes are out of the way.
