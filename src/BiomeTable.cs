@@ -456,7 +456,7 @@ namespace SortedCrafting
             }
             // Sorted by item name, so the log order does not depend on recipe order.
             lines.Sort(StringComparer.Ordinal);
-            SortedCraftingPlugin.Log.LogInfo("Recipe biomes:\n" + string.Join("\n", lines.ToArray()));
+            SortedCraftingPlugin.Log.LogInfo("Recipe biomes:\n" + string.Join("\n", lines));
         }
     }
 }

@@ -395,7 +395,7 @@ namespace SortedCrafting
                 // value of groupRank.
                 if (showHeaders && (starting || row.Rank != groupRank))
                 {
-                    var title = Categories.Title(key, BiomeName(row.Rank), rowsPerRank[row.Rank]);
+                    var title = Categories.Title(key, key, rowsPerRank[row.Rank]);
                     // The heading takes the row slot at the current depth, and displayed moves on
                     // so the recipes go below it.
                     PlaceHeader(gui, headerIndex++, element, string.Format(HeaderFormat, title), displayed * spacing, key);
