@@ -59,7 +59,7 @@ namespace BepInEx
         {
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Path.Combine("BepInEx", "config"), metadata.GUID + ".cfg"));
+            Config = new ConfigFile(Path.Combine("BepInEx", "config", metadata.GUID + ".cfg"));
         }
 
         public ConfigFile Config { get; }
